@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using BuckshotRoulette.Core;
-using BuckshotRoulette.Core.ModelLoader;
+using static BuckshotRoulette.Core.ModelLoader;
 
 namespace BuckshotRoulette.Dealer;
 

@@ -21,7 +21,7 @@ internal sealed class EnemyDealer : MonoBehaviour
     /// </summary>
     public enum State
     {
-        Spawn, Idle, Roam, Notice, Chase, Aim, Recover, Leave, Stun
+        Inactive, Spawn, Idle, Roam, Notice, Chase, Aim, Recover, Leave, Stun
     }
 
     public State CurrentState;

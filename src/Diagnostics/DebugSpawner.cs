@@ -194,6 +194,8 @@ internal sealed class DebugSpawner : MonoBehaviour
             var spawned = RepoValuables.SpawnValuable(valuable, position, TruckRotation);
             PutOnTruckFloor(spawned, position);
             Plugin.Log.LogInfo("DebugSpawn: " + valuable.PrefabName + " -> " + (spawned == null ? "НЕ СОЗДАН" : "в фургоне " + spawned.transform.position));
+            if (spawned != null && Settings.DiagnosticsEnabled.Value)
+                StartCoroutine(ValuableInspect.Run(spawned, "Valuables/01 Tiny/Valuable Arctic Keycard"));
         }
     }
 

@@ -1,3 +1,6 @@
+using System.IO;
+using UnityEngine;
+
 namespace BuckshotRoulette.Valuables;
 
 static class BeerAudio
