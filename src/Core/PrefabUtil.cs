@@ -1,5 +1,4 @@
 using System.Reflection;
-using PhysGrabObjectImpactDetector = global::PhysGrabObjectImpactDetector;
 using UnityEngine;
 using UnityEngine.Events;
 

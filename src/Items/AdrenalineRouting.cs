@@ -102,9 +102,33 @@ internal static class AdrenalineRouting
 
     private static FieldInfo OwnerField(Type iterator) => iterator.GetField("<>4__this", Declared);
 
-    private static bool Uses(MethodBase method) => PatchProcessor.GetOriginalInstructions(method).Any(code =>
-        code.operand is MethodInfo called && (OwnedTime.ContainsKey(called) || Bodies.ContainsKey(called) || NetworkBodies.ContainsKey(called))
-        || code.operand is ConstructorInfo built && built == WaitForSeconds);
+    /// <summary>
+    /// Only methods that make one of the routed calls are patched. The IL is scanned for call,
+    /// callvirt and newobj tokens; a byte that only looks like one resolves to nothing of ours.
+    /// </summary>
+    private static bool Uses(MethodBase method)
+    {
+        var il = method.GetMethodBody().GetILAsByteArray();
+        for (var i = 0; i + 4 < il.Length; i++)
+        {
+            if (il[i] != 0x28 && il[i] != 0x6F && il[i] != 0x73) continue;
+            MethodBase called;
+            try
+            {
+                called = method.Module.ResolveMethod(BitConverter.ToInt32(il, i + 1), method.DeclaringType.GetGenericArguments(), null);
+            }
+            catch (Exception)
+            {
+                continue;
+            }
+
+            if (called is MethodInfo info && (OwnedTime.ContainsKey(info) || Bodies.ContainsKey(info) || NetworkBodies.ContainsKey(info))
+                || called is ConstructorInfo built && built == WaitForSeconds)
+                return true;
+        }
+
+        return false;
+    }
 
     private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions, MethodBase __originalMethod)
     {
