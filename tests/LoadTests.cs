@@ -11,6 +11,7 @@ public class LoadTests
         var output = HostRun.Script("quit\n");
         foreach (var line in new[]
         {
+            "Враг зарегистрирован: Enemy - Dealer", "Предмет зарегистрирован: Item Gun Buckshot", "Предмет зарегистрирован: Item Ultrasonic Jammer",
             "Ценность зарегистрирована: Valuable Beer Can (500..1000)", "Ценность зарегистрирована: Valuable Burner Phone",
             "Ценность зарегистрирована: Valuable Cigarette Pack", "Ценность зарегистрирована: Valuable Expired Medicine",
             "Предмет зарегистрирован: Item Hacksaw", "Предмет зарегистрирован: Item Handcuffs", "Предмет зарегистрирован: Item Adrenaline",
@@ -30,10 +31,15 @@ public class LoadTests
         HostRun.Script("quit\n", root);
         var config = Path.Combine(root, "BepInEx", "config", "local.buckshotroulette.cfg");
         var text = File.ReadAllText(config);
+        foreach (var setting in typeof(Core.Settings).GetFields())
+        {
+            Assert.Matches($"## .+\n# Setting type: .+\n# Default value: .+\n{setting.Name} = ", text);
+        }
+
         Assert.Contains("MagazineMax = 8", text);
         Assert.Contains("# Default value: 100", text);
         File.WriteAllText(config, text.Replace("MagazineMin = 2", "MagazineMin = 3").Replace("MagazineMax = 8", "MagazineMax = 3"));
-        var output = HostRun.Script("load level\nspawn \"Item Gun Dealer's Shotgun\"\n", root);
-        Assert.Contains("3", output);
+        var output = HostRun.Script("load level\nspawn \"Item Gun Buckshot\"\ngrab \"Item Gun Buckshot\"\npress use\n", root);
+        Assert.Matches(@"Пул: новый — [LB]{3} \(", output);
     }
 }

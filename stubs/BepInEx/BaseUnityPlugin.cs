@@ -56,13 +56,16 @@ public static class Paths
     public static string PluginPath { get; private set; }
     public static string BepInExConfigPath => Path.Combine(BepInExRootPath, "BepInEx.cfg");
 
-    /// <summary>Stand-in-only: the host sets the game root (BepInEx's own loader derives it from the executable).</summary>
-    public static void SetRoot(string root)
+    /// <summary>
+    /// Stand-in-only: the host sets the game root for the config and the log (BepInEx's own loader
+    /// derives it from the executable); the plugins stay in the host's own folder.
+    /// </summary>
+    public static void SetRoot(string root, string hostFolder)
     {
         GameRootPath = Path.GetFullPath(root);
         BepInExRootPath = Path.Combine(GameRootPath, "BepInEx");
         ConfigPath = Path.Combine(BepInExRootPath, "config");
-        PluginPath = Path.Combine(BepInExRootPath, "plugins");
+        PluginPath = Path.Combine(hostFolder, "BepInEx", "plugins");
     }
 }
 

@@ -25,7 +25,8 @@ public static class HostGame
         "press interact|grab|use [seconds]   that input for one frame, or held that long",
         "impact <valuable> <object>  the valuable, thrown, hits the object",
         "charge <item> [from <item>] the truck's charger fills its battery, or the other item donates its charge",
-        "stun <enemy> <seconds>      stuns an enemy");
+        "stun <enemy> <seconds>      stuns an enemy",
+        "hurt <hp>                   something hurts the player (to see a heal)");
 
     public static void Start()
     {
@@ -151,6 +152,11 @@ public static class HostGame
                 return true;
             case "charge":
                 Charge(args);
+                return true;
+            case "hurt":
+                var health = PlayerAvatar.instance.playerHealth;
+                health.Hurt(int.Parse(Arg(args, 0, "hurt <hp>"), CultureInfo.InvariantCulture), false);
+                Say($"player health {health.health}/{health.maxHealth}");
                 return true;
             default:
                 return EnemyWorld.Run(verb, args);

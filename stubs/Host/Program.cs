@@ -43,7 +43,7 @@ static class Program
                 return 2;
             }
         }
-        Paths.SetRoot(root);
+        Paths.SetRoot(root, AppContext.BaseDirectory);
         Directory.CreateDirectory(Paths.ConfigPath);
         Directory.CreateDirectory(Paths.PluginPath);
         File.WriteAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"), "");
@@ -256,7 +256,7 @@ static class Program
             case null:
                 return "null";
             case Object uo:
-                return uo == null ? "null" : $"{uo.name} ({uo.GetType().Name})";
+                return uo == null ? "null" : $"{uo.name} ({uo.GetType().Name})".TrimStart();
             case string s:
                 return "\"" + s.Replace("\n", "\\n") + "\"";
             case IEnumerable list when listItems:

@@ -5,13 +5,12 @@ using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.Events;
 
-/// <summary>A player in range, in front (or very close) and unobstructed for VisionsToTrigger frames is seen.</summary>
+/// <summary>A player in range, in front and unobstructed for VisionsToTrigger frames is seen.</summary>
 public class EnemyVision : MonoBehaviour
 {
     public Enemy Enemy;
     public Transform VisionTransform;
     public float VisionDistance = 15f;
-    public float VisionDistanceClose = 3.5f;
     public float VisionDotStanding = 0.4f;
     public int VisionsToTrigger = 4;
     public float DisableTimer;
@@ -61,7 +60,7 @@ public class EnemyVision : MonoBehaviour
         var dir = to - from;
         var distance = dir.magnitude;
         if (distance > VisionDistance) return false;
-        if (distance > VisionDistanceClose && Vector3.Dot(VisionTransform.forward, dir.normalized) < VisionDotStanding) return false;
+        if (Vector3.Dot(VisionTransform.forward, dir.normalized) < VisionDotStanding) return false;
         return !EnemyWorld.Obstructed(from, to, Enemy, player);
     }
 }
