@@ -20,7 +20,7 @@ public static class HostGame
         "spawn <name> [x y z]        an item (asset name or itemName), a valuable (prefab name) or an enemy (setup name)",
         "move <x y z>                puts the player there",
         "look <object | x y z>       turns the player and camera toward it",
-        "walk <x z> <seconds>        walks in that direction for that long",
+        "walk <x z> <seconds> [sprint]   walks (or sprints, using energy) in that direction for that long",
         "grab <object>, drop         holds an object in front of the camera, lets it go",
         "press interact|grab|use [seconds]   that input for one frame, or held that long",
         "impact <valuable> <object>  the valuable, thrown, hits the object",
@@ -322,11 +322,12 @@ public static class HostGame
 
     static void Walk(string[] args)
     {
-        if (args.Length != 3)
+        if (args.Length != 3 && (args.Length != 4 || args[3] != "sprint"))
         {
-            throw new ArgumentException("walk <x z> <seconds>");
+            throw new ArgumentException("walk <x z> <seconds> [sprint]");
         }
         HostInput.Walk = new Vector3(Num(args[0]), 0f, Num(args[1]));
+        HostInput.Sprint = args.Length == 4;
         try
         {
             EngineHost.Advance(Num(args[2]));
@@ -334,6 +335,7 @@ public static class HostGame
         finally
         {
             HostInput.Walk = Vector3.zero;
+            HostInput.Sprint = false;
         }
         Say($"walked to {V(PlayerAvatar.instance.transform.position)}");
     }

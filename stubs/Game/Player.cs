@@ -108,6 +108,9 @@ public class PlayerController : MonoBehaviour
     public PlayerAvatar playerAvatarScript;
     public Rigidbody rb;
     public float MoveSpeed = 2.5f;
+    public float SprintSpeed = 5f;
+    public float EnergySprintDrain = 2f;
+    public bool sprinting;
     public float EnergyStart = 40f;
     public float EnergyCurrent = 40f;
     public float InputDisableTimer;
@@ -122,7 +125,7 @@ public class PlayerController : MonoBehaviour
 
     public void InputDisable(float time) => InputDisableTimer = Mathf.Max(InputDisableTimer, time);
 
-    // Walks by the input at MoveSpeed per second of the game's delta time.
+    // Walks by the input at MoveSpeed per second of the game's delta time; sprinting is faster and drains energy.
     void Update()
     {
         if (InputDisableTimer > 0f)
@@ -134,7 +137,12 @@ public class PlayerController : MonoBehaviour
         {
             input = Vector3.zero;
         }
-        velocity = input * MoveSpeed;
+        sprinting = HostInput.Sprint && input != Vector3.zero && EnergyCurrent > 0f;
+        if (sprinting)
+        {
+            EnergyCurrent = Mathf.Max(0f, EnergyCurrent - EnergySprintDrain * Time.deltaTime);
+        }
+        velocity = input * (sprinting ? SprintSpeed : MoveSpeed);
         transform.position += velocity * Time.deltaTime;
     }
 }

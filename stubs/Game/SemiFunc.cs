@@ -78,6 +78,7 @@ public static class HostInput
     static readonly Dictionary<InputKey, int> DownFrame = new Dictionary<InputKey, int>();
     static readonly HashSet<InputKey> Holding = new HashSet<InputKey>();
     public static Vector3 Walk;
+    public static bool Sprint;
 
     // The press lands in the next frame the engine runs.
     public static void Press(InputKey key) => DownFrame[key] = Time.frameCount + 1;

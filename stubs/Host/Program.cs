@@ -229,7 +229,7 @@ static class Program
         var type = o.GetType();
         var seen = new HashSet<string>();
         var parts = new List<string>();
-        var names = type.GetProperties(BindingFlags.Public | BindingFlags.Instance).Select(p => p.Name).ToHashSet();
+        var names = type.GetMembers(BindingFlags.Public | BindingFlags.Instance).Select(m => m.Name).ToHashSet();
         foreach (var f in type.GetFields(BindingFlags.Public | BindingFlags.Instance).Where(f => Shown(f.DeclaringType)))
             if (seen.Add(f.Name))
                 parts.Add($"{f.Name}={Format(f.GetValue(o), true)}");
@@ -255,6 +255,8 @@ static class Program
         {
             case null:
                 return "null";
+            case Material m when m != null && m.HasProperty("_Color"):
+                return $"{m.name} (Material, _Color {m.color})";
             case Object uo:
                 return uo == null ? "null" : $"{uo.name} ({uo.GetType().Name})".TrimStart();
             case string s:
