@@ -29,7 +29,7 @@ public class HandcuffsTests
         var after = HandPosition(Block(output, "show LeftHand", 2));
         Assert.NotEqual(before, after);
         // The robe faces the player (-z): behind its back is +z of its centre at z = 0.
-        Assert.True(float.Parse(after.Trim('(', ')').Split(", ")[2]) > 0.2f, after);
+        Assert.True(float.Parse(after.Trim('(', ')').Split(", ")[2], System.Globalization.CultureInfo.InvariantCulture) > 0.2f, after);
         var visual = Block(output, "show \"Handcuffs Visual\"");
         Assert.Contains("Handcuffs Visual: active, position (0.00, ", visual);
         Assert.Contains("sharedMesh=handcuffs (Mesh)", visual);
