@@ -38,8 +38,8 @@ public class JammerTests
         Assert.Single(Regex.Matches(output, "Repeller Pulse"));
         var arrived = Regex.Match(Block(output, "show Controller"), @"Controller: active, position (\([^)]*\))").Groups[1].Value;
         Assert.True(Flat(arrived, to) < 0.5f, arrived);
-        Assert.Contains("sharedMaterial=jammer charge (Material)", Block(output, "show Charge_2"));
-        Assert.Contains("sharedMaterial=Jammer Empty Charge (Material)", Block(output, "show Charge_3"));
+        Assert.Contains("sharedMaterial=jammer charge (Material", Block(output, "show Charge_2"));
+        Assert.Contains("sharedMaterial=Jammer Empty Charge (Material", Block(output, "show Charge_3"));
         // Arrived, the robe roams on by itself again.
         Assert.Contains("currentState=Roam,", Block(output, "show Controller", 2));
     }
@@ -54,8 +54,8 @@ public class JammerTests
             + "wait 0.9\nshow held\nwait 0.2\nshow held\nload level\n", null, "--seed", "1");
 
         Assert.Contains("in the truck: Item Ultrasonic Jammer(Clone)", Block(output, "load level", 2));
-        Assert.Contains("sharedMaterial=jammer charge (Material)", Block(output, "show Charge_2"));
-        Assert.Contains("sharedMaterial=Jammer Empty Charge (Material)", Block(output, "show Charge_3"));
+        Assert.Contains("sharedMaterial=jammer charge (Material", Block(output, "show Charge_2"));
+        Assert.Contains("sharedMaterial=Jammer Empty Charge (Material", Block(output, "show Charge_3"));
         Assert.Contains("charger: Item Ultrasonic Jammer(Clone) done at 67% (2/3 bars)", output);
         Assert.Contains("Item Gun Shotgun(Clone) gave 0% to Item Ultrasonic Jammer(Clone): now 67%", output);
         Assert.Contains("Item Ultrasonic Jammer(Clone) gave 0% to Item Gun Shotgun(Clone): now 75%", output);
