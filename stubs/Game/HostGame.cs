@@ -188,8 +188,21 @@ public static class HostGame
         {
             matches = live.Where(go => go.name.Replace("(Clone)", "") == name).ToList();
         }
+        if (matches.Count == 0 && name.IndexOf('/') > 0)
+        {
+            // "object/child/…": a child found by its path under the named object.
+            var slash = name.IndexOf('/');
+            var parent = Find(name.Substring(0, slash));
+            var child = parent != null ? parent.transform.Find(name.Substring(slash + 1)) : null;
+            return child != null && index == 1 ? child.gameObject : null;
+        }
         return index >= 1 && index <= matches.Count ? matches[index - 1] : null;
     }
+
+    // An item asset by its asset name or its itemName.
+    public static Item FindItem(string name) =>
+        StatsManager.instance.itemDictionary.Values.FirstOrDefault(i => i.name == name)
+        ?? StatsManager.instance.itemDictionary.Values.FirstOrDefault(i => string.Equals(i.itemName, name, StringComparison.OrdinalIgnoreCase));
 
     static void Load(string what)
     {
@@ -220,8 +233,7 @@ public static class HostGame
             throw new ArgumentException("spawn <name> [x y z]");
         }
         var player = PlayerAvatar.instance.transform;
-        var item = StatsManager.instance.itemDictionary.Values.FirstOrDefault(i => i.name == name)
-            ?? StatsManager.instance.itemDictionary.Values.FirstOrDefault(i => string.Equals(i.itemName, name, StringComparison.OrdinalIgnoreCase));
+        var item = FindItem(name);
         if (item != null)
         {
             SpawnedAt((GameObject)Repo("Items", "SpawnItem", item, hasPosition ? position : player.position + player.forward * 1.5f + Vector3.up * 0.5f, Quaternion.identity));

@@ -158,7 +158,8 @@ static class Program
         switch (verb)
         {
             case "help":
-                Say("help | quit | wait <seconds> | config <key> <value> | show <object|player|held|camera|ui>");
+                Say("help | quit | wait <seconds> | config <key> <value> | show <object|item|player|held|camera|ui>");
+                Say("event <name> <text>          a remote player raises that networked event with that text");
                 foreach (var h in HostGame.Help.Split('\n').Where(h => h.Trim().Length > 0))
                     Say(h.TrimEnd());
                 break;
@@ -169,6 +170,11 @@ static class Program
                 break;
             case "config":
                 SetConfig(args);
+                break;
+            case "event":
+                if (args.Length < 2)
+                    throw new ArgumentException("usage: event <name> <text>");
+                REPOLib.Modules.NetworkedEvent.ReceiveFromRemote(args[0], string.Join(" ", args.Skip(1)));
                 break;
             case "show":
                 if (args.Length == 0)
@@ -205,11 +211,30 @@ static class Program
             ShowUi();
             return;
         }
-        var go = HostGame.Find(name) ?? throw new ArgumentException("no object " + name);
+        var go = HostGame.Find(name);
+        if (go == null && HostGame.FindItem(name) is Item item)
+        {
+            Say($"{item.name} (Item): {Members(item)}");
+            if (item.value != null)
+                Say($"  {item.value.name}: {Members(item.value)}");
+            return;
+        }
+        if (go == null)
+            throw new ArgumentException("no object " + name);
         Say($"{go.name}: {(go.activeInHierarchy ? "active" : go.activeSelf ? "inactive (parent)" : "inactive")}, position {go.transform.position}, layer {go.layer}, parent {(go.transform.parent == null ? "none" : go.transform.parent.name)}");
         Say("  children: " + string.Join(", ", Children(go).Select(c => c.name)));
         foreach (var c in go.GetComponents<Component>())
-            Say($"  {c.GetType().Name}: {Members(c)}");
+            Say($"  {c.GetType().Name}: {Members(c)}{Block(c)}");
+    }
+
+    /// <summary>A renderer's property block colour, which overrides its materials' colour when drawn.</summary>
+    static string Block(Component c)
+    {
+        if (c is not Renderer r || !r.HasPropertyBlock())
+            return "";
+        var block = new MaterialPropertyBlock();
+        r.GetPropertyBlock(block);
+        return $", propertyBlock _Color={block.GetColor("_Color")}";
     }
 
     static IEnumerable<GameObject> Children(GameObject go)
@@ -229,7 +254,7 @@ static class Program
         var type = o.GetType();
         var seen = new HashSet<string>();
         var parts = new List<string>();
-        var names = type.GetProperties(BindingFlags.Public | BindingFlags.Instance).Select(p => p.Name).ToHashSet();
+        var names = type.GetMembers(BindingFlags.Public | BindingFlags.Instance).Select(m => m.Name).ToHashSet();
         foreach (var f in type.GetFields(BindingFlags.Public | BindingFlags.Instance).Where(f => Shown(f.DeclaringType)))
             if (seen.Add(f.Name))
                 parts.Add($"{f.Name}={Format(f.GetValue(o), true)}");

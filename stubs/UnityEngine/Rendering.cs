@@ -255,6 +255,7 @@ public class Renderer : Component
         if (properties == null) m_Blocks.Remove(materialIndex);
         else m_Blocks[materialIndex] = new MaterialPropertyBlock { m_Values = new Dictionary<int, object>(properties.m_Values) };
     }
+    public bool HasPropertyBlock() => m_Blocks.Count > 0;
     public void GetPropertyBlock(MaterialPropertyBlock dest) => GetPropertyBlock(dest, -1);
     public void GetPropertyBlock(MaterialPropertyBlock dest, int materialIndex)
     {

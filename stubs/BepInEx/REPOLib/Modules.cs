@@ -196,6 +196,7 @@ public static class NetworkingEvents
 public class NetworkedEvent
 {
     static byte _nextCode = 1;
+    static readonly Dictionary<string, NetworkedEvent> ByName = new Dictionary<string, NetworkedEvent>();
     public string Name { get; }
     public byte EventCode { get; }
     readonly Action<EventData> _eventAction;
@@ -205,6 +206,15 @@ public class NetworkedEvent
         Name = name;
         EventCode = _nextCode++;
         _eventAction = eventAction;
+        ByName[name] = this;
+    }
+
+    // Stand-in only: a remote player in the room raises the named event with this content, and it reaches this player's handler.
+    public static void ReceiveFromRemote(string name, object content)
+    {
+        var sender = PhotonNetwork.PlayerListOthers.FirstOrDefault() ?? throw new InvalidOperationException("no remote player: use multiplayer first");
+        var e = ByName.TryGetValue(name, out var found) ? found : throw new ArgumentException("no networked event " + name);
+        e._eventAction?.Invoke(new EventData { Code = e.EventCode, Sender = sender.ActorNumber, CustomData = content });
     }
 
     public void RaiseEvent(object eventContent, RaiseEventOptions raiseEventOptions, SendOptions sendOptions)
