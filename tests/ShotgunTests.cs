@@ -128,7 +128,7 @@ public class ShotgunTests
         Assert.DoesNotContain("Пул:", pulls[2]);
         Assert.Matches(@"Дробовик заряжен: 2 из 2 патронов\s+\[Info   :BuckshotRoulette\] Пул: новый", answers.Single(a => a.StartsWith("wait 7")));
         Assert.Matches(@"\[event\] BuckshotRoulette.ShellPool → All: 2\|1\|1\|True\|3", answers.Single(a => a.StartsWith("join")));
-        Assert.Matches(@"Пул: новый — [LB]{2} ", pulls[3]);
+        Assert.Matches(@"Пул: новый — [LB]{2} [^\n]*\n\[event\] BuckshotRoulette.ShellPool → All: 2\|1\|1\|True\|0", pulls[3]);
         Assert.Contains("Дробовик: БОЕВОЙ", pulls[4]);
         Assert.DoesNotContain("Пул:", pulls[4]);
     }
