@@ -63,7 +63,7 @@ internal static class AdrenalineRouting
         foreach (var method in typeof(Rigidbody).GetMethods(BindingFlags.Instance | BindingFlags.Public))
         {
             var parameters = new[] { typeof(Rigidbody) }.Concat(method.GetParameters().Select(p => p.ParameterType)).ToArray();
-            var helper = AccessTools.Method(typeof(AdrenalinePhysics), method.Name, parameters);
+            var helper = AccessTools.DeclaredMethod(typeof(AdrenalinePhysics), method.Name, parameters);
             if (helper != null && helper.IsStatic && helper.ReturnType == method.ReturnType) map[method] = helper;
         }
 
@@ -154,8 +154,9 @@ internal static class AdrenalineRouting
             }
             else if (!network && code.opcode == OpCodes.Newobj && code.operand is ConstructorInfo built && built == WaitForSeconds)
             {
-                // The seconds are already on the stack; the owner follows them.
-                foreach (var load in LoadOwner(owner)) yield return load;
+                // The seconds are already on the stack; the owner follows them, taking the labels a
+                // branch may jump to with the seconds computed (`new WaitForSeconds(a ? b : c)`).
+                foreach (var load in LoadOwner(owner)) yield return load.MoveLabelsFrom(code);
                 code.opcode = OpCodes.Call;
                 code.operand = Wait;
             }

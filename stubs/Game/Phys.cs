@@ -48,6 +48,7 @@ public class PhysGrabObject : MonoBehaviourPun
     public bool dead;
     float _turnTimer;
     float _verticalTimer;
+    bool _gravity;
 
     void Awake() => rb = GetComponent<Rigidbody>();
 
@@ -78,8 +79,13 @@ public class PhysGrabObject : MonoBehaviourPun
         _verticalTimer = 0.1f;
     }
 
+    // The grab holds the body up: its gravity is off while someone holds it.
     internal void GrabStarted(PhysGrabber grabber)
     {
+        if (rb != null && playerGrabbing.Count == 0)
+        {
+            (_gravity, rb.useGravity) = (rb.useGravity, false);
+        }
         if (!playerGrabbing.Contains(grabber))
         {
             playerGrabbing.Add(grabber);
@@ -90,7 +96,10 @@ public class PhysGrabObject : MonoBehaviourPun
 
     internal void GrabEnded(PhysGrabber grabber)
     {
-        playerGrabbing.Remove(grabber);
+        if (playerGrabbing.Remove(grabber) && playerGrabbing.Count == 0 && rb != null)
+        {
+            rb.useGravity = _gravity;
+        }
         grabbed = playerGrabbing.Count > 0;
         heldByLocalPlayer = playerGrabbing.Any(g => g.playerAvatar == PlayerAvatar.instance);
     }

@@ -158,7 +158,7 @@ static class Program
         switch (verb)
         {
             case "help":
-                Say("help | quit | wait <seconds> | config <key> <value> | show <object|player|held|camera|ui>");
+                Say("help | quit | wait <seconds> | config <key> <value> | show <object|player|held|camera|ui|time>");
                 foreach (var h in HostGame.Help.Split('\n').Where(h => h.Trim().Length > 0))
                     Say(h.TrimEnd());
                 break;
@@ -172,7 +172,7 @@ static class Program
                 break;
             case "show":
                 if (args.Length == 0)
-                    throw new ArgumentException("usage: show <object|player|ui>");
+                    throw new ArgumentException("usage: show <object|player|held|camera|ui|time>");
                 Show(string.Join(" ", args));
                 break;
             default:
@@ -203,6 +203,12 @@ static class Program
         if (name == "ui")
         {
             ShowUi();
+            return;
+        }
+        if (name == "time")
+        {
+            Say(string.Format(CultureInfo.InvariantCulture, "time: timeScale {0}, fixedDeltaTime {1}, game {2:0.000} s, real {3:0.000} s",
+                Time.timeScale, Time.fixedDeltaTime, Time.timeAsDouble, Time.realtimeSinceStartupAsDouble));
             return;
         }
         var go = HostGame.Find(name) ?? throw new ArgumentException("no object " + name);
