@@ -125,9 +125,6 @@ internal sealed class EnemyDealer : MonoBehaviour
             _target = null;
             if (CurrentState is not State.Spawn and not State.Stun and not State.Leave)
                 UpdateState(State.Roam);
-            if (CurrentState == State.Roam)
-                StateRoam();
-            return;
         }
 
         switch (CurrentState)
