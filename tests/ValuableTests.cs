@@ -72,15 +72,16 @@ public class ValuableTests
     [Fact]
     public void MedicineHealsAFifthOrHurtsATenthButNeverBelowOne()
     {
-        var script = "load level\nhurt 95\n";
-        for (var i = 1; i <= 8; i++)
+        // From 1 HP every hurt meets the floor, so most runs check it several times.
+        var script = "load level\nhurt 99\n";
+        for (var i = 1; i <= 12; i++)
         {
             script += $"spawn \"Valuable Expired Medicine\"\ngrab \"Valuable Expired Medicine#{i}\"\npress interact\npress interact\n";
         }
 
         var uses = Regex.Matches(HostRun.Script(script), @"Medicine: HP (\d+) -> (\d+) \(макс 100\)");
-        Assert.Equal(8, uses.Count);
-        var hp = 5;
+        Assert.Equal(12, uses.Count);
+        var hp = 1;
         foreach (Match use in uses)
         {
             Assert.Equal(hp, int.Parse(use.Groups[1].Value));
