@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -72,21 +71,7 @@ public class DealerTests
         Assert.Matches(@"Музыка дилера загружена: \d+\.\d с", output);
         Assert.Matches(@"AudioSource: clip=General .*loop=True.*isPlaying=True, time=[0-3]\.", output);
 
-        // A copy of the game whose plugin folder lacks general.ogg.
-        var root = HostRun.NewRoot();
-        var bin = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "stubs", "Host", "bin"));
-        foreach (var file in Directory.GetFiles(bin, "*", SearchOption.AllDirectories).Where(f => !f.EndsWith("general.ogg")))
-        {
-            var copy = Path.Combine(root, "game", Path.GetRelativePath(bin, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
-            File.Copy(file, copy);
-        }
-        File.WriteAllText(Path.Combine(root, "script.txt"), script);
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-        foreach (var arg in new[] { Path.Combine(root, "game", "Host.dll"), Path.Combine(root, "script.txt"), "--root", root }) start.ArgumentList.Add(arg);
-        using var process = Process.Start(start)!;
-        var missing = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
+        var missing = HostRun.ScriptWithout("general.ogg", script);
         Assert.Contains("[Error  :BuckshotRoulette] Не удалось загрузить музыку дилера", missing);
         Assert.Equal(1, Count(missing, @"\[Error"));
         Assert.Contains("DealerVisual: Head=head", missing);

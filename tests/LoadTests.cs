@@ -25,6 +25,16 @@ public class LoadTests
     }
 
     [Fact]
+    public void AFailingPartIsLoggedAndTheRestStillRegisters()
+    {
+        var output = HostRun.ScriptWithout("hacksaw.json", "quit\n");
+        Assert.Contains("[Error  :BuckshotRoulette] Не удалось собрать ножовку", output);
+        Assert.DoesNotContain("Предмет зарегистрирован: Item Hacksaw", output);
+        Assert.Contains("Предмет зарегистрирован: Item Handcuffs", output);
+        Assert.Contains("BuckshotRoulette 0.1.3 загружен", output);
+    }
+
+    [Fact]
     public void EditedSettingIsReadAtTheNextStart()
     {
         var root = HostRun.NewRoot();
