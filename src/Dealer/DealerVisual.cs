@@ -102,6 +102,8 @@ internal sealed class DealerVisual : MonoBehaviour
     public static DealerVisual Create(Transform parent, MultiPartModel model)
     {
         GameObject root = new GameObject("Dealer Visual");
+        // Inactive while it is built, so Awake runs only once the parts below are assigned.
+        root.SetActive(false);
         root.transform.SetParent(parent, false);
         DealerVisual visual = root.AddComponent<DealerVisual>();
 
@@ -154,6 +156,7 @@ internal sealed class DealerVisual : MonoBehaviour
             + new Vector3(0f, 0f, -0.15f);
         visual.Aura = DealerAura.Create(root.transform, center);
 
+        root.SetActive(true);
         return visual;
     }
 

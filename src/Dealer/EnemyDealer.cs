@@ -125,6 +125,12 @@ internal sealed class EnemyDealer : MonoBehaviour
             _target = null;
             if (CurrentState is not State.Spawn and not State.Stun and not State.Leave)
                 UpdateState(State.Roam);
+            // Spawn, Stun and Leave fall through to the switch so that they finish.
+            if (CurrentState == State.Roam)
+            {
+                StateRoam();
+                return;
+            }
         }
 
         switch (CurrentState)

@@ -13,6 +13,7 @@ internal sealed class ConsumableValuable : MonoBehaviour
     PhotonView? _view;
     PhysGrabObject? _grab;
     bool _used;
+    bool _healed;
 
     const float DrunkSeconds = 10f;
     const float DrunkPitch = 0.82f;
@@ -37,7 +38,7 @@ internal sealed class ConsumableValuable : MonoBehaviour
         MarkUsedVisual();
         // A view with no assigned id cannot send RPCs, so only the local effect happens.
         if (_view != null && _view.ViewID != 0)
-            _view.RPC("UsedRPC", RpcTarget.Others, Kind != ConsumableKind.Medicine ? 1 : 0, player.photonView.ViewID);
+            _view.RPC("UsedRPC", RpcTarget.Others, Kind != ConsumableKind.Medicine || _healed ? 1 : 0, player.photonView.ViewID);
     }
 
     /// <summary>Пьяный голос: пониженный питч с покачиванием.</summary>
@@ -79,6 +80,7 @@ internal sealed class ConsumableValuable : MonoBehaviour
                 {
                     health.Heal(delta, true);
                     HealEffect.Play(player.transform);
+                    _healed = true;
                 }
                 else
                     health.Hurt(Mathf.Min(-delta, Mathf.Max(0, health.health - 1)), false);
