@@ -66,6 +66,6 @@ internal sealed class EffectsHost : MonoBehaviour
 
         // Sickly desaturation with a green cast, recovering on the same envelope.
         pp.VignetteOverride(new Color(0.25f, 0.60f, 0.10f), 0.4f * envelope, 0.6f, 3f, 3f, 0.15f, gameObject, 30);
-        pp.SaturationOverride((-25f) * envelope, 3f, 3f, 0.15f, gameObject, 30);
+        pp.SaturationOverride(-25f * envelope, 3f, 3f, 0.15f, gameObject, 30);
     }
 }

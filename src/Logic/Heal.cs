@@ -2,7 +2,7 @@ using System;
 
 namespace BuckshotRoulette.Logic;
 
-/// <summary>Беер и сигареты: 10%, медицина: поровну 20% или 10% урона. Всегда вверх.</summary>
+/// <summary>Пиво и сигареты: 10%, медицина: поровну 20% или 10% урона. Всегда вверх.</summary>
 public static class Heal
 {
     /// <param name="maxHealth">максимум здоровья, проценты берутся от него</param>

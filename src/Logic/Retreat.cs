@@ -9,7 +9,7 @@ public static class Retreat
     public static float Distance(float distanceToSource) => distanceToSource * 0.5f;
 
     /// <summary>Назад от источника угрозы в горизонтальной плоскости.</summary>
-    public static System.Nullable<Vector3> Target(Vector3 enemy, Vector3 source)
+    public static Vector3? Target(Vector3 enemy, Vector3 source)
     {
         var dx = enemy.X - source.X;
         var dz = enemy.Z - source.Z;
