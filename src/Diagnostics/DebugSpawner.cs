@@ -89,13 +89,12 @@ internal sealed class DebugSpawner : MonoBehaviour
     private static Vector3 TruckPosition(int slot)
     {
         var truck = TruckSafetySpawnPoint.instance.transform;
-        var rotation = Quaternion.Euler(0f, truck.eulerAngles.y, 0f);
         // Slot must be below TruckSlots.Length (9): slots 0–4 take items, and valuables use 5 and
         // up.
         var offset = TruckSlots[slot];
         // x is sideways, y is forward, and the point is raised 0.35 m. Slot 0 gives (-0.7, 0.35,
         // 0), rotated by the truck's yaw.
-        return truck.position + rotation * new Vector3(offset.x, 0.35f, offset.y);
+        return truck.position + TruckRotation * new Vector3(offset.x, 0.35f, offset.y);
     }
 
     /// <summary>Опускает предмет так, чтобы низ его коллайдеров лёг на пол фургона под точкой спавна;

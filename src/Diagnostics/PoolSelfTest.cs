@@ -161,11 +161,11 @@ internal sealed class PoolSelfTest : MonoBehaviour
         var target = enemy.CenterTransform.position;
         // The muzzle point is 2 m from the centre, along the enemy's forward direction tilted up
         // by 0.2.
-        var dealerMuzzle = target + (enemy.transform.forward + Vector3.up * 0.2f).normalized * 2f;
+        var muzzlePoint = target + (enemy.transform.forward + Vector3.up * 0.2f).normalized * 2f;
         var trans = gun.transform;
         // The gun is rotated before it is moved, because rotating shifts the muzzle. Moving
         // afterwards puts the muzzle exactly on the point.
-        trans.rotation = Quaternion.FromToRotation(muzzle.forward, target - dealerMuzzle) * trans.rotation;
-        trans.position += dealerMuzzle - muzzle.position;
+        trans.rotation = Quaternion.FromToRotation(muzzle.forward, target - muzzlePoint) * trans.rotation;
+        trans.position += muzzlePoint - muzzle.position;
     }
 }

@@ -83,7 +83,7 @@ internal static class PrefabInspect
 /// Включается настройкой DiagnosticsEnabled.
 /// </summary>
 [HarmonyPatch(typeof(EnemyDirector), "Start")]
-internal static class RuntimeDump
+internal static class EnemyDump
 {
     private static bool _done;
 
@@ -96,7 +96,7 @@ internal static class RuntimeDump
 
         var sb = new StringBuilder("\n===== BuckshotRoulette: дамп =====\n");
 
-        void Enemies(string title, List<EnemySetup> list)
+        void AppendEnemies(string title, List<EnemySetup> list)
         {
             sb.AppendLine(title);
             foreach (var e in list)
@@ -107,15 +107,15 @@ internal static class RuntimeDump
                     .Select(p => p.Prefab != null ? p.Prefab.GetComponentInChildren<UnityEngine.AI.NavMeshAgent>(true) : null)
                     .Where(a => a != null)
                     .Select(a => a.speed.ToString("F1"));
-                sb.AppendLine($"  {((Object)e).name} | {string.Join(", ", e.spawnObjects.Select(p => p.ResourcePath))}"
+                sb.AppendLine($"  {e.name} | {string.Join(", ", e.spawnObjects.Select(p => p.ResourcePath))}"
                     + $" | lvl {e.levelsCompletedMin}..{e.levelsCompletedMax} | {string.Join(", ", agents)}");
             }
         }
 
         sb.AppendLine("-- Враги по сложности (EnemySetup | spawnObjects | lvl | базовая скорость агента, м/с)");
-        Enemies("difficulty1", __instance.enemiesDifficulty1);
-        Enemies("difficulty2", __instance.enemiesDifficulty2);
-        Enemies("difficulty3", __instance.enemiesDifficulty3);
+        AppendEnemies("difficulty1", __instance.enemiesDifficulty1);
+        AppendEnemies("difficulty2", __instance.enemiesDifficulty2);
+        AppendEnemies("difficulty3", __instance.enemiesDifficulty3);
         Plugin.Log.LogInfo(sb.ToString());
     }
 }
@@ -143,7 +143,7 @@ internal static class ItemDump
         {
             var item = kv.Value;
             // A null value preset or prefab prints as empty text rather than throwing.
-            sb.AppendLine($"{kv.Key} | {(item.itemName)} | {item.itemType} | {item.value?.valueMin}..{item.value?.valueMax}"
+            sb.AppendLine($"{kv.Key} | {item.itemName} | {item.itemType} | {item.value?.valueMin}..{item.value?.valueMax}"
                 + $" | {item.maxAmount} | prefab={item.prefab?.ResourcePath}");
         }
 

@@ -42,9 +42,9 @@ internal static class BuckshotFire
         if (gun.investigateRadius > 0f && EnemyDirector.instance != null)
             EnemyDirector.instance.SetInvestigate(gun.transform.position, gun.investigateRadius, false);
 
-        var grabbed = gun.GetComponent<PhysGrabObject>();
-        if (grabbed != null && grabbed.rb != null)
-            grabbed.rb.AddForceAtPosition(-gun.gunMuzzle.forward * gun.gunRecoilForce, gun.gunMuzzle.position, ForceMode.Impulse);
+        var physGrab = gun.GetComponent<PhysGrabObject>();
+        if (physGrab != null && physGrab.rb != null)
+            physGrab.rb.AddForceAtPosition(-gun.gunMuzzle.forward * gun.gunRecoilForce, gun.gunMuzzle.position, ForceMode.Impulse);
 
         // A blank uses one full bar of battery.
         gun.GetComponent<ItemBattery>().RemoveFullBar(1);

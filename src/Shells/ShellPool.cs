@@ -155,12 +155,12 @@ internal static class ShellPool
     /// Рассылает состав магазина всем; анимацию показывает только адресат
     /// (0 — все игроки).
     /// </summary>
-    private static void Raise(ShellMagazine shown, bool showAnimation, int targetActorNumber = 0)
+    private static void Raise(ShellMagazine magazine, bool showAnimation, int targetActorNumber = 0)
     {
         // Wire format is size|live|blank|show|target, e.g. "6|2|4|True|0". bool.TryParse accepts
         // the "True" that bool formatting produces.
         _loadEvent.RaiseEvent(
-            $"{Size}|{shown.Live}|{shown.Blank}|{showAnimation}|{targetActorNumber}",
+            $"{Size}|{magazine.Live}|{magazine.Blank}|{showAnimation}|{targetActorNumber}",
             NetworkingEvents.RaiseAll,
             ExitGames.Client.Photon.SendOptions.SendReliable);
     }

@@ -4,7 +4,7 @@ using UnityEngine;
 namespace BuckshotRoulette.Valuables;
 
 /// <summary>
-/// Беер, сигареты, таблетки: взять в руки, нажать кнопку взаимодействия — почувствовать. Один раз на предмет.
+/// Пиво, сигареты, таблетки: взять в руки, нажать кнопку взаимодействия — почувствовать. Один раз на предмет.
 /// </summary>
 internal sealed class ConsumableValuable : MonoBehaviour
 {

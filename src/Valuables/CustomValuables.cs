@@ -110,8 +110,8 @@ internal static class CustomValuables
             box.center = model.Mesh.bounds.center;
             box.size = model.Mesh.bounds.size;
 
-            var collider = box.GetComponent<MeshFilter>();
-            if (collider != null) collider.sharedMesh = model.Mesh;
+            var boxFilter = box.GetComponent<MeshFilter>();
+            if (boxFilter != null) boxFilter.sharedMesh = model.Mesh;
         }
 
         // Kind and Phone are checked separately, so a definition that sets both gets both

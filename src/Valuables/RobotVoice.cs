@@ -44,12 +44,12 @@ internal static class RobotVoice
         source.rolloffMode = AudioRolloffMode.Linear;
         source.outputAudioMixerGroup = MixerGroup(); // та же шина, что у префаба TTS
 
-        var gate = go.AddComponent<AudioLowPassLogic>();
-        // The gate is forced on with a fixed 0.85 volume.
-        gate.ForceStart = true;
-        gate.AlwaysActive = true;
-        gate.HasCustomVolume = true;
-        gate.CustomVolume = 0.85f;
+        var lowPass = go.AddComponent<AudioLowPassLogic>();
+        // The low-pass logic is forced on with a fixed 0.85 volume.
+        lowPass.ForceStart = true;
+        lowPass.AlwaysActive = true;
+        lowPass.HasCustomVolume = true;
+        lowPass.CustomVolume = 0.85f;
         go.GetComponent<AudioLowPassFilter>().cutoffFrequency = 22000f; // фильтр фактически выключен
 
         var synth = go.AddComponent<Speech>();
