@@ -30,7 +30,7 @@ internal static class AdrenalineRouting
         [AccessTools.PropertyGetter(typeof(Time), nameof(Time.timeAsDouble))] = AccessTools.Method(typeof(AdrenalineTime), nameof(AdrenalineTime.ClockTime)),
     };
 
-    private static readonly ConstructorInfo WaitForSeconds = AccessTools.Constructor(typeof(WaitForSeconds), new[] { typeof(float) });
+    private static readonly ConstructorInfo WaitForSecondsConstructor = AccessTools.Constructor(typeof(WaitForSeconds), new[] { typeof(float) });
     private static readonly MethodInfo Wait = AccessTools.Method(typeof(AdrenalineTime), nameof(AdrenalineTime.Wait));
 
     /// <summary>Rigidbody calls in ticks; each helper takes the body first, then the call's own arguments.</summary>
@@ -123,7 +123,7 @@ internal static class AdrenalineRouting
             }
 
             if (called is MethodInfo info && (OwnedTime.ContainsKey(info) || Bodies.ContainsKey(info) || NetworkBodies.ContainsKey(info))
-                || called is ConstructorInfo built && built == WaitForSeconds)
+                || called is ConstructorInfo constructor && constructor == WaitForSecondsConstructor)
                 return true;
         }
 
@@ -152,7 +152,7 @@ internal static class AdrenalineRouting
                     code.operand = replacement;
                 }
             }
-            else if (!network && code.opcode == OpCodes.Newobj && code.operand is ConstructorInfo built && built == WaitForSeconds)
+            else if (!network && code.opcode == OpCodes.Newobj && code.operand is ConstructorInfo constructor && constructor == WaitForSecondsConstructor)
             {
                 // The seconds are already on the stack; the owner follows them, taking the labels a
                 // branch may jump to with the seconds computed (`new WaitForSeconds(a ? b : c)`).

@@ -49,7 +49,7 @@ namespace BuckshotRoulette.Items {
     private NetworkedEvent _requests;
     private readonly AdrenalineWindow _window = new AdrenalineWindow();
     private readonly Dictionary<Component, Clock> _clocks = new Dictionary<Component, Clock>();
-    private readonly Dictionary<Animator, float> _animation = new Dictionary<Animator, float>();
+    private readonly Dictionary<Animator, float> _animatorSpeeds = new Dictionary<Animator, float>();
     private Animator[] _animators = Array.Empty<Animator>();
     private Rigidbody[] _bodies = Array.Empty<Rigidbody>();
     private LevelGenerator _level;
@@ -143,17 +143,17 @@ namespace BuckshotRoulette.Items {
         if (animator == null || !animator.isActiveAndEnabled || !NormalTime(animator))
           continue;
         float original = animator.speed;
-        _animation[animator] = original;
+        _animatorSpeeds[animator] = original;
         animator.speed = original * Compensation;
       }
     }
     private void RestoreAnimations() {
-      foreach (KeyValuePair<Animator, float> pair in _animation) {
+      foreach (KeyValuePair<Animator, float> pair in _animatorSpeeds) {
         // Restored only when unchanged since scaling, so a speed set by game code is kept.
         if (pair.Key != null && Mathf.Approximately(pair.Key.speed, pair.Value * Compensation))
           pair.Key.speed = pair.Value;
       }
-      _animation.Clear();
+      _animatorSpeeds.Clear();
     }
     internal bool TryActivate(PlayerAvatar player) {
       if (!SemiFunc.IsMasterClientOrSingleplayer() || !_ready || !InLevel || player == null || player.deadSet || player.isDisabled)
@@ -228,8 +228,8 @@ namespace BuckshotRoulette.Items {
         _baseFixed = Time.fixedDeltaTime;
         // For example, scale 1 and step 0.02 s become 0.1 and 0.002 s, which keeps one physics
         // step per 0.02 real seconds.
-        _appliedScale = _baseScale * 0.1f;
-        _appliedFixed = _baseFixed * 0.1f;
+        _appliedScale = _baseScale * AdrenalineWindow.WorldScale;
+        _appliedFixed = _baseFixed * AdrenalineWindow.WorldScale;
         Time.timeScale = _appliedScale;
         Time.fixedDeltaTime = _appliedFixed;
         _worldActive = true;

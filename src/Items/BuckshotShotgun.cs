@@ -69,14 +69,13 @@ internal static class BuckshotShotgun
         var hurt = bullet.GetComponentInChildren<HurtCollider>(true);
         // Rounds up, so the total can exceed ShotDamage. For example, 8 pellets give ceil(12.5) =
         // 13 each, 104 in all. Max(1, …) keeps a zero pellet count from dividing by zero.
-        int pellet = Mathf.CeilToInt(ShotDamage / (float)Mathf.Max(1, gun.numberOfBullets));
+        int pelletDamage = Mathf.CeilToInt(ShotDamage / (float)Mathf.Max(1, gun.numberOfBullets));
         Plugin.Log.LogInfo($"Дробовик: ванильный — дробин {gun.numberOfBullets}, урон дробины {hurt.enemyDamage}, " +
-            $"цена {value.valueMin}..{value.valueMax}; наш урон дробины {pellet}");
-        hurt.enemyDamage = pellet;
+            $"цена {value.valueMin}..{value.valueMax}; наш урон дробины {pelletDamage}");
+        hurt.enemyDamage = pelletDamage;
         gun.bulletPrefab = bullet;
 
-        var registered = REPOLib.Modules.Items.RegisterItem(attributes);
-        if (registered == null)
+        if (REPOLib.Modules.Items.RegisterItem(attributes) == null)
         {
             Plugin.Log.LogError("Дробовик не зарегистрирован");
             return;
@@ -93,14 +92,14 @@ internal static class BuckshotShotgun
     /// </summary>
     private static void SwapModel(GameObject prefab, Transform muzzle)
     {
-        var barrel = ModelLoader.LoadParts("dealer");
-        var gunPart = barrel.Parts.Find(p => p.Name == "gun");
-        var forend = barrel.Parts.Find(p => p.Name == "forend");
-        var manMuzzle = barrel.Markers["muzzle"];
+        var dealerModel = ModelLoader.LoadParts("dealer");
+        var gunPart = dealerModel.Parts.Find(p => p.Name == "gun");
+        var forend = dealerModel.Parts.Find(p => p.Name == "forend");
+        var muzzleMarker = dealerModel.Markers["muzzle"];
 
         // Measure the vanilla meshes along the barrel while hiding them.
         var renderers = prefab.GetComponentsInChildren<MeshRenderer>(true);
-        float mmin = float.MaxValue, mmax = float.MinValue;
+        float vanillaMin = float.MaxValue, vanillaMax = float.MinValue;
         var trace = new System.Text.StringBuilder();
         int hidden = 0;
         foreach (var renderer in renderers)
@@ -116,7 +115,7 @@ internal static class BuckshotShotgun
             renderer.enabled = false;
             hidden++;
             var mb = mesh.bounds;
-            float a = float.MaxValue, c = float.MinValue;
+            float min = float.MaxValue, max = float.MinValue;
             // Projects all eight corners of the local mesh box onto the muzzle's forward axis in
             // world space. Their min and max give the mesh's extent along the barrel.
             for (int i = 0; i < 8; i++)
@@ -124,12 +123,12 @@ internal static class BuckshotShotgun
                 var corner = mb.center + Vector3.Scale(mb.extents,
                     new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
                 float p = Vector3.Dot(renderer.transform.TransformPoint(corner), muzzle.forward);
-                a = Mathf.Min(a, p);
-                c = Mathf.Max(c, p);
+                min = Mathf.Min(min, p);
+                max = Mathf.Max(max, p);
             }
-            trace.Append($"\n  {renderer.name} ({mesh.name}), вдоль ствола {a:F2}..{c:F2}");
-            mmin = Mathf.Min(mmin, a);
-            mmax = Mathf.Max(mmax, c);
+            trace.Append($"\n  {renderer.name} ({mesh.name}), вдоль ствола {min:F2}..{max:F2}");
+            vanillaMin = Mathf.Min(vanillaMin, min);
+            vanillaMax = Mathf.Max(vanillaMax, max);
         }
 
         if (Settings.DiagnosticsEnabled.Value)
@@ -137,8 +136,8 @@ internal static class BuckshotShotgun
             Plugin.Log.LogInfo($"Дробовик: ванильные меши:{trace}");
         }
 
-        // If nothing was measured, mmax is still float.MinValue, so the length is 0.
-        float vanillaLen = mmax > mmin ? mmax - mmin : 0f;
+        // If nothing was measured, vanillaMax is still float.MinValue, so the length is 0.
+        float vanillaLen = vanillaMax > vanillaMin ? vanillaMax - vanillaMin : 0f;
         // The model scales to the vanilla length, measured against our gun mesh.
         float fullLen = gunPart.Model.Mesh.bounds.size.z;
         // Scale is the vanilla length over our mesh length, clamped to 0.6..1.4. For example, 1.0
@@ -152,14 +151,14 @@ internal static class BuckshotShotgun
         // Shifts the wrapper back by the muzzle marker's scaled, rotated offset from the gun
         // pivot, so our muzzle marker lands on the vanilla muzzle spot.
         wrapper.localPosition = muzzle.localPosition
-            - muzzle.localRotation * ((manMuzzle - gunPart.Pivot) * scale);
+            - muzzle.localRotation * ((muzzleMarker - gunPart.Pivot) * scale);
 
         var gunModel = AddPart(wrapper, gunPart, Vector3.zero);
         AddPart(gunModel.transform, forend, forend.Pivot - gunPart.Pivot);
 
         // The cut plane sits SawCut model units behind the muzzle marker, in gun-part local space
         // and before scaling.
-        float cutZ = (manMuzzle - gunPart.Pivot).z - SawCut;
+        float cutZ = (muzzleMarker - gunPart.Pivot).z - SawCut;
         var shortMesh = Object.Instantiate(gunPart.Model.Mesh);
         shortMesh.name = gunPart.Model.Mesh.name + " Sawed";
         var verts = shortMesh.vertices;
@@ -181,7 +180,7 @@ internal static class BuckshotShotgun
         model.Normal = gunPart.Model.Mesh;
         model.Sawed = shortMesh;
         model.Tip = CutTip(gunPart.Model.Mesh, cutZ);
-        model.CutLocal = new Vector3((manMuzzle - gunPart.Pivot).x, (manMuzzle - gunPart.Pivot).y, cutZ);
+        model.CutLocal = new Vector3((muzzleMarker - gunPart.Pivot).x, (muzzleMarker - gunPart.Pivot).y, cutZ);
         model.Muzzle = muzzle;
         model.MuzzleNormal = muzzle.localPosition;
         // Moves the muzzle back along its own forward axis by the cut in parent units. For
@@ -220,17 +219,17 @@ internal static class BuckshotShotgun
 
             for (int k = 0; k < 3; k++)
             {
-                int source_index = triangles[i + k];
-                if (!map.TryGetValue(source_index, out var new_index))
+                int sourceIndex = triangles[i + k];
+                if (!map.TryGetValue(sourceIndex, out var tipIndex))
                 {
-                    new_index = newVerts.Count;
-                    map[source_index] = new_index;
-                    newVerts.Add(vertices[source_index]);
-                    newNormals.Add(normals[source_index]);
-                    newUvs.Add(uvs[source_index]);
+                    tipIndex = newVerts.Count;
+                    map[sourceIndex] = tipIndex;
+                    newVerts.Add(vertices[sourceIndex]);
+                    newNormals.Add(normals[sourceIndex]);
+                    newUvs.Add(uvs[sourceIndex]);
                 }
 
-                newTris.Add(new_index);
+                newTris.Add(tipIndex);
             }
         }
 

@@ -247,10 +247,10 @@ internal sealed class CuffedEnemy : MonoBehaviour
     {
         if (_enemy == null) return;
         var ownerTransform = _enemy.Rigidbody != null ? _enemy.Rigidbody.transform : _enemy.transform;
-        var headPosition = _enemy.CenterTransform != null ? _enemy.CenterTransform.position : _enemy.transform.position + Vector3.up;
+        var centerPosition = _enemy.CenterTransform != null ? _enemy.CenterTransform.position : _enemy.transform.position + Vector3.up;
         // The target sits 0.28 units behind and 0.12 below the center point. Hands are placed 0.1
         // to each side, 0.2 apart, which is cuff scale 1.
-        var backTarget = headPosition - ownerTransform.forward * 0.28f - ownerTransform.up * 0.12f;
+        var backTarget = centerPosition - ownerTransform.forward * 0.28f - ownerTransform.up * 0.12f;
         PoseArm(_leftArm, backTarget - ownerTransform.right * 0.1f, -1f);
         PoseArm(_rightArm, backTarget + ownerTransform.right * 0.1f, 1f);
     }

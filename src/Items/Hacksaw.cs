@@ -239,11 +239,11 @@ internal sealed class Hacksaw : MonoBehaviour
 
         // Cut point: the BuckshotModel's gun at CutLocal, else the gun muzzle, else the item
         // origin with no offset.
-        var placeholder = target.GetComponentInChildren<BuckshotModel>(true);
+        var buckshotModel = target.GetComponentInChildren<BuckshotModel>(true);
         var gun = target.GetComponent<ItemGun>();
-        var anchor = placeholder != null ? placeholder.Gun.transform
+        var anchor = buckshotModel != null ? buckshotModel.Gun.transform
             : gun != null ? gun.gunMuzzle : target.transform;
-        var cut = placeholder != null ? placeholder.CutLocal : Vector3.zero;
+        var cut = buckshotModel != null ? buckshotModel.CutLocal : Vector3.zero;
 
         HacksawFx.SawSound(anchor.TransformPoint(cut));
         HacksawFx.Sparks(anchor, cut);

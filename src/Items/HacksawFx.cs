@@ -15,7 +15,7 @@ internal static class HacksawFx
     /// </summary>
     private const float OutlineScale = 1.06f;
     private static readonly Color OutlineColor = new(1f, 0.85f, 0.1f, 0.45f);
-    private static Material _outline;
+    private static Material _outlineMaterial;
     private static GameObject _sparksPrefab;
     private static Sound _saw;
 
@@ -28,9 +28,9 @@ internal static class HacksawFx
         var outline = new List<GameObject>();
         // Built once. If creation returns null, later calls try again, and this call returns an
         // empty list.
-        _outline ??= FxTextures.AlphaMaterial("BuckshotRoulette Hacksaw Outline", null);
-        if (_outline == null) return outline;
-        _outline.color = OutlineColor;
+        _outlineMaterial ??= FxTextures.AlphaMaterial("BuckshotRoulette Hacksaw Outline", null);
+        if (_outlineMaterial == null) return outline;
+        _outlineMaterial.color = OutlineColor;
         foreach (var renderer in target.GetComponentsInChildren<MeshRenderer>())
         {
             var source = renderer.GetComponent<MeshFilter>();
@@ -45,11 +45,11 @@ internal static class HacksawFx
             // 0) gives an offset of (0, -0.03, 0), and 0.5 × 1.06 − 0.03 leaves the centre at 0.5.
             shell.transform.localPosition = center - center * OutlineScale;
             shell.AddComponent<MeshFilter>().sharedMesh = source.sharedMesh;
-            var mesh = shell.AddComponent<MeshRenderer>();
-            mesh.sharedMaterial = _outline;
+            var shellRenderer = shell.AddComponent<MeshRenderer>();
+            shellRenderer.sharedMaterial = _outlineMaterial;
             // No shadows, so the shell adds no second shadow.
-            mesh.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-            mesh.receiveShadows = false;
+            shellRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+            shellRenderer.receiveShadows = false;
             outline.Add(shell);
         }
         return outline;
@@ -139,18 +139,18 @@ internal static class HacksawFx
         var data = new float[samples];
         // Fixed seed, so the clip is identical on every run.
         var random = new Random(7);
-        (float, float, float)[] bands = [(2150f, 9f, 1f), (3380f, 12f, 0.7f), (5120f, 16f, 0.5f), (7930f, 22f, 0.35f), (11200f, 30f, 0.2f)];
-        var x1 = new float[bands.Length];
-        var x2 = new float[bands.Length];
+        (float frequency, float decay, float gain)[] bands = [(2150f, 9f, 1f), (3380f, 12f, 0.7f), (5120f, 16f, 0.5f), (7930f, 22f, 0.35f), (11200f, 30f, 0.2f)];
+        var y1 = new float[bands.Length];
+        var y2 = new float[bands.Length];
         var biquad = new (float a1, float a2, float gain)[bands.Length];
         for (var i = 0; i < bands.Length; i++)
         {
-            var fade = Mathf.Exp(-bands[i].Item2 / 44100f);
-            var omega = Mathf.PI * 2f * bands[i].Item1 / 44100f;
+            var fade = Mathf.Exp(-bands[i].decay / 44100f);
+            var omega = Mathf.PI * 2f * bands[i].frequency / 44100f;
             // Two-pole resonator: y = 2r·cos(ω)·y1 − r²·y2 + g(1−r)·x, with r = e^(−decay/44100).
             // For the first band r ≈ 0.999796, so its ring falls to 1/e in 1/9 s (about 4900
             // samples).
-            biquad[i] = (2f * fade * Mathf.Cos(omega), -fade * fade, bands[i].Item3 * (1f - fade));
+            biquad[i] = (2f * fade * Mathf.Cos(omega), -fade * fade, bands[i].gain * (1f - fade));
         }
         const float strokeRate = 2.6f;
         var serrationPhase = 0f;
@@ -178,9 +178,9 @@ internal static class HacksawFx
             var body = 0f;
             for (var b = 0; b < bands.Length; b++)
             {
-                var sample = biquad[b].a1 * x1[b] + biquad[b].a2 * x2[b] + biquad[b].gain * drive;
-                x2[b] = x1[b];
-                x1[b] = sample;
+                var sample = biquad[b].a1 * y1[b] + biquad[b].a2 * y2[b] + biquad[b].gain * drive;
+                y2[b] = y1[b];
+                y1[b] = sample;
                 body += sample;
             }
             // 50 ms fade-in and 150 ms fade-out, so the clip starts and ends at zero.

@@ -25,12 +25,12 @@ internal static class HacksawItem
         // Removed immediately rather than at frame end, so later lookups and registration never
         // see the healing component.
         Object.DestroyImmediate(instance.GetComponent<ItemHealthPack>());
-        foreach (var tag in new[] { "Heal Effects", "Reject Effect", "Light" })
+        foreach (var childName in new[] { "Heal Effects", "Reject Effect", "Light" })
         {
-            var node = instance.transform.Find(tag);
-            if (node != null)
+            var child = instance.transform.Find(childName);
+            if (child != null)
             {
-                Object.DestroyImmediate(node.gameObject);
+                Object.DestroyImmediate(child.gameObject);
             }
         }
         var stripped = PrefabUtil.DisableDeadEvents(instance);

@@ -30,7 +30,7 @@ internal static class HandcuffsFx
         // 0.28 s at 44100 Hz is 12348 samples.
         var length = Mathf.CeilToInt(44_100 * 0.28f);
         var data = new float[length];
-        // Fixed seed; both clicks draw from the same generator on every sample.
+        // Fixed seed; both clicks draw from the same generator.
         var random = new Random(4817);
         for (var index = 0; index < length; index += 1)
         {

@@ -84,6 +84,6 @@ internal static class HandcuffsItem
 
         // Set only after registration succeeds.
         Item = item;
-        Plugin.Log.LogInfo("Предмет зарегистрирован: Item Handcuffs");
+        Plugin.Log.LogInfo("Предмет зарегистрирован: " + ItemName);
     }
 }

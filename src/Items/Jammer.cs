@@ -20,11 +20,11 @@ internal sealed class Jammer : MonoBehaviour
     private ItemAttributes? _attributes;
     private ItemBattery? _battery;
     private Transform? _mesh;
-    private readonly MeshRenderer[] _indicators = new MeshRenderer[3];
+    private readonly MeshRenderer[] _indicators = new MeshRenderer[JammerCharges.Capacity];
     /// <summary>
     /// Not acted on until _ready is set.
     /// </summary>
-    private int _charges = 3;
+    private int _charges = JammerCharges.Capacity;
     private bool _ready;
     private bool _spent;
     private float _nextUse;
@@ -154,7 +154,7 @@ internal sealed class Jammer : MonoBehaviour
 
         // Fallback when no saved counter was loaded. It converts charges to percent, for example 2
         // * 100 / 3 = 66.
-        _counter ??= new JammerCharges(_charges * 100 / 3);
+        _counter ??= new JammerCharges(_charges * 100 / JammerCharges.Capacity);
         if (!_counter.TryUse(Time.timeAsDouble))
         {
             return;
@@ -199,7 +199,7 @@ internal sealed class Jammer : MonoBehaviour
     private void StateRPC(int charges, PhotonMessageInfo info = default)
     {
         // Accepts a count only from the current master client, and only within 0..3.
-        if (info.Sender != PhotonNetwork.MasterClient || charges is < 0 or > 3)
+        if (info.Sender != PhotonNetwork.MasterClient || charges is < 0 or > JammerCharges.Capacity)
         {
             return;
         }
@@ -219,7 +219,7 @@ internal sealed class Jammer : MonoBehaviour
     [PunRPC]
     private void PulseRPC(int charges, Vector3 position, PhotonMessageInfo info = default)
     {
-        if (info.Sender != PhotonNetwork.MasterClient || charges is < 0 or > 3)
+        if (info.Sender != PhotonNetwork.MasterClient || charges is < 0 or > JammerCharges.Capacity)
         {
             return;
         }
@@ -243,7 +243,7 @@ internal sealed class Jammer : MonoBehaviour
     private void UpdateIndicators()
     {
         // Shows charges as percent and as bars, for example 2 charges gives 66.67 and 2.
-        _battery.batteryLife = _charges * 100f / 3f;
+        _battery.batteryLife = _charges * 100f / JammerCharges.Capacity;
         _battery.batteryLifeInt = _charges;
         for (var i = 0; i < _indicators.Length; i++)
         {
@@ -344,15 +344,15 @@ internal static class JammerFx
         {
             var time = i / (float)rate;
             // Frequency swings between 700 and 2900 Hz, 4.5 times per second.
-            var sweep = 1800f + 1100f * Mathf.Sin(time * Mathf.PI * 9f);
+            var frequency = 1800f + 1100f * Mathf.Sin(time * Mathf.PI * 9f);
             // Accumulating the phase keeps the wave continuous while the frequency changes.
-            phase += sweep * Mathf.PI * 2f / rate;
+            phase += frequency * Mathf.PI * 2f / rate;
             // Fades in over the first 15 ms and out over the last 120 ms.
             var envelope = Mathf.Clamp01(time / 0.015f) * Mathf.Clamp01((0.65f - time) / 0.12f);
             // A 12 Hz throb that scales the level between 0.45 and 1.
-            var bubbles = 0.45f + 0.55f * Mathf.Pow(0.5f + 0.5f * Mathf.Sin(time * Mathf.PI * 24f), 2f);
+            var throb = 0.45f + 0.55f * Mathf.Pow(0.5f + 0.5f * Mathf.Sin(time * Mathf.PI * 24f), 2f);
             // Peak magnitude stays at or below (1 + 0.12) * 0.45 = 0.504.
-            samples[i] = (Mathf.Sin(phase) + Mathf.Sin(phase * 2f) * 0.12f) * envelope * bubbles * 0.45f;
+            samples[i] = (Mathf.Sin(phase) + Mathf.Sin(phase * 2f) * 0.12f) * envelope * throb * 0.45f;
         }
 
         var clip = AudioClip.Create("BuckshotRoulette Repeller Pulse", samples.Length, 1, rate, false);

@@ -59,7 +59,7 @@ internal static class JammerItem
         EmptyMaterial.SetColor("_Color", new Color(0.06f, 0.045f, 0.02f));
         EmptyMaterial.SetColor("_EmissionColor", Color.black);
         EmptyMaterial.DisableKeyword("_EMISSION");
-        for (var i = 0; i < 3; i++)
+        for (var i = 0; i < Logic.JammerCharges.Capacity; i++)
         {
             // Jammer.Awake looks these names up.
             var indicator = new GameObject($"Charge_{i + 1}");
@@ -97,7 +97,7 @@ internal static class JammerItem
         // Adds an ItemBattery only if the template lacks one.
         var battery = obj.GetComponent<ItemBattery>() ?? obj.AddComponent<ItemBattery>();
         // Three bars with no drain and no charging. Jammer writes the level itself.
-        battery.batteryBars = 3;
+        battery.batteryBars = Logic.JammerCharges.Capacity;
         battery.autoDrain = false;
         battery.isUnchargable = true;
         battery.hasBatteryVisuals = false;

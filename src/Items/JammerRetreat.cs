@@ -86,34 +86,34 @@ internal sealed class JammerRetreat : MonoBehaviour
     private static bool TryTarget(Enemy enemy, Vector3 source, out Vector3 target)
     {
         target = default;
-        var navigation = enemy.NavMeshAgent != null ? enemy.NavMeshAgent.Agent : null;
-        if (navigation == null || !navigation.enabled || !navigation.isOnNavMesh || enemy.IsStunned())
+        var agent = enemy.NavMeshAgent != null ? enemy.NavMeshAgent.Agent : null;
+        if (agent == null || !agent.enabled || !agent.isOnNavMesh || enemy.IsStunned())
         {
             return false;
         }
 
         // The rigidbody carries the visible body, which can drift from the root transform.
         var body = enemy.HasRigidbody && enemy.Rigidbody != null ? enemy.Rigidbody.transform.position : enemy.transform.position;
-        var sourcePoint = Retreat.Target(new System.Numerics.Vector3(body.x, body.y, body.z), new System.Numerics.Vector3(source.x, source.y, source.z));
-        if (sourcePoint is null)
+        var retreatPoint = Retreat.Target(new System.Numerics.Vector3(body.x, body.y, body.z), new System.Numerics.Vector3(source.x, source.y, source.z));
+        if (retreatPoint is null)
         {
             return false;
         }
 
-        var desired = new Vector3(sourcePoint.Value.X, sourcePoint.Value.Y, sourcePoint.Value.Z);
-        if (!NavMesh.SamplePosition(body, out var origin, 1.0f, navigation.areaMask))
+        var desired = new Vector3(retreatPoint.Value.X, retreatPoint.Value.Y, retreatPoint.Value.Z);
+        if (!NavMesh.SamplePosition(body, out var origin, 1.0f, agent.areaMask))
         {
             return false;
         }
 
         // If a wall blocks the way, stop 0.05 short of it on the origin's side so the point stays
         // on the mesh.
-        if (NavMesh.Raycast(origin.position, desired, out var wall, navigation.areaMask))
+        if (NavMesh.Raycast(origin.position, desired, out var wall, agent.areaMask))
         {
             desired = Vector3.MoveTowards(wall.position, origin.position, 0.05f);
         }
 
-        if (!NavMesh.SamplePosition(desired, out var destination, 0.5f, navigation.areaMask))
+        if (!NavMesh.SamplePosition(desired, out var destination, 0.5f, agent.areaMask))
         {
             return false;
         }
@@ -131,7 +131,7 @@ internal sealed class JammerRetreat : MonoBehaviour
 
         var path = new NavMeshPath();
         // Partial paths are rejected, so the target is always fully reachable.
-        if (!NavMesh.CalculatePath(origin.position, destination.position, navigation.areaMask, path) || path.status != NavMeshPathStatus.PathComplete)
+        if (!NavMesh.CalculatePath(origin.position, destination.position, agent.areaMask, path) || path.status != NavMeshPathStatus.PathComplete)
         {
             return false;
         }
@@ -159,7 +159,7 @@ internal sealed class JammerRetreat : MonoBehaviour
     /// Static maps let the Harmony patches find the retreat that owns an agent or a behaviour.
     /// Finish removes the entries.
     /// </summary>
-    private static readonly Dictionary<EnemyNavMeshAgent, JammerRetreat> Active = new();
+    private static readonly Dictionary<EnemyNavMeshAgent, JammerRetreat> AgentOwners = new();
     private static readonly Dictionary<MonoBehaviour, JammerRetreat> BrainOwners = new();
 
     private Enemy _enemy = null!;
@@ -245,7 +245,7 @@ internal sealed class JammerRetreat : MonoBehaviour
         // 3.5: 10 / 3.5 * 2 + 3 ≈ 8.7 s. Speeds under 0.75 count as 0.75.
         _deadline = Time.time + Mathf.Clamp(Vector3.Distance(_lastPosition, target) / Mathf.Max(0.75f, _speed) * 2.0f + 3.0f, 3.0f, 60.0f);
         _active = true;
-        Active[_navigation] = this;
+        AgentOwners[_navigation] = this;
         foreach (var brain in _brains)
         {
             BrainOwners[brain] = this;
@@ -290,10 +290,10 @@ internal sealed class JammerRetreat : MonoBehaviour
             return;
         }
 
-        var distance = BodyPosition - _target;
-        distance.y = 0.0f;
+        var offset = BodyPosition - _target;
+        offset.y = 0.0f;
         // Arrival is checked horizontally, within 0.35.
-        if (distance.sqrMagnitude <= 0.35f * 0.35f)
+        if (offset.sqrMagnitude <= 0.35f * 0.35f)
         {
             Finish();
             return;
@@ -429,7 +429,7 @@ internal sealed class JammerRetreat : MonoBehaviour
 
         // _active is cleared first, so a second call (OnDisable then OnDestroy) does nothing.
         _active = false;
-        Active.Remove(_navigation);
+        AgentOwners.Remove(_navigation);
         foreach (var brain in _brains)
         {
             BrainOwners.Remove(brain);
@@ -512,7 +512,7 @@ internal sealed class JammerRetreat : MonoBehaviour
     internal static void Redirect(EnemyNavMeshAgent navigation, ref Vector3 target)
     {
         // A stunned enemy keeps the target it was given.
-        if (Active.TryGetValue(navigation, out var owner) && owner != null && owner._active && !owner._enemy.IsStunned())
+        if (AgentOwners.TryGetValue(navigation, out var owner) && owner != null && owner._active && !owner._enemy.IsStunned())
         {
             target = owner._target;
         }

@@ -123,8 +123,8 @@ internal static class SawedOffGunShot
             return;
         }
 
-        var upgraded = __instance.GetComponent<SawedOff>();
-        if (upgraded != null && upgraded.Active)
+        var sawedOff = __instance.GetComponent<SawedOff>();
+        if (sawedOff != null && sawedOff.Active)
         {
             BoostedGun = __instance;
         }
