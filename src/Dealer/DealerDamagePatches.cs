@@ -69,10 +69,10 @@ internal static class DealerDamagePatches
             else
             {
                 // Пуля, оружие ближнего боя и шокер: ключ по стрелку.
-                var brings = __instance.GetComponentInParent<ItemGunBullet>() != null
+                var isWeaponHit = __instance.GetComponentInParent<ItemGunBullet>() != null
                           || __instance.GetComponentInParent<ItemMelee>() != null
                           || __instance.GetComponentInParent<ItemStunBaton>() != null;
-                if (!brings)
+                if (!isWeaponHit)
                     return true;
 
                 var owner = __instance.playerCausingHurt;
@@ -99,9 +99,9 @@ internal static class DealerDamagePatches
 
             // The dealer is told the result either way. A failed check skips the original method
             // and reports no hurt through __result.
-            var ok = Ledger.Resolve(_hitKey.Value, Time.timeAsDouble, _hitWindow, ShellPool.Take, out var token);
-            dealer.OnWeaponHit(ok, token);
-            if (ok)
+            var live = Ledger.Resolve(_hitKey.Value, Time.timeAsDouble, _hitWindow, ShellPool.Take, out var fresh);
+            dealer.OnWeaponHit(live, fresh);
+            if (live)
                 return true;
 
             __result = false;
@@ -128,9 +128,9 @@ internal static class DealerDamagePatches
             if (dealer == null)
                 return true;
 
-            var ok = Ledger.Resolve(_hitKey.Value, Time.timeAsDouble, _hitWindow, ShellPool.Take, out var token);
-            dealer.OnWeaponHit(ok, token);
-            return ok;
+            var live = Ledger.Resolve(_hitKey.Value, Time.timeAsDouble, _hitWindow, ShellPool.Take, out var fresh);
+            dealer.OnWeaponHit(live, fresh);
+            return live;
         }
     }
 

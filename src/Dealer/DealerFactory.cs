@@ -105,14 +105,14 @@ internal static class DealerFactory
         meshT.localScale = Vector3.one;
 
         var parts = ModelLoader.LoadParts(ModelName);
-        var legVisual = DealerVisual.Create(meshT, parts);
-        legVisual.gameObject.AddComponent<DealerMusic>();
+        var visual = DealerVisual.Create(meshT, parts);
+        visual.gameObject.AddComponent<DealerMusic>();
 
         var enemy = controller.GetComponent<Enemy>();
 
         // Точка, на которую смотрит камера игрока при убийстве: глаза модели.
         var look = new GameObject("Kill Look At").transform;
-        look.SetParent(legVisual.transform, false);
+        look.SetParent(visual.transform, false);
         // Without an "eyes" marker, a fixed point 1.8 up and 0.3 forward in model space is used.
         look.localPosition = parts.Markers.TryGetValue("eyes", out var eyes)
             ? eyes : new Vector3(0f, 1.8f, 0.3f);

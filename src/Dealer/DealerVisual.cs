@@ -77,11 +77,9 @@ internal sealed class DealerVisual : MonoBehaviour
     private float _recoil;
     private float _pose;          // 0 — ствол внизу, 1 — целит
     /// <summary>
-    /// Starts equal to PumpDuration so the forend stays idle until the first Recoil. If
-    /// PumpDuration changes, keep this value at or above it, or the pump strokes on the first
-    /// frames.
+    /// Starts equal to PumpDuration so the forend stays idle until the first Recoil.
     /// </summary>
-    private float _pumpTime = 0.45f; // ≥ PumpDuration — помпа не движется
+    private float _pumpTime = PumpDuration;
     private float _shootFace;
     private float _logTimer;
 

@@ -529,7 +529,7 @@ internal sealed class EnemyDealer : MonoBehaviour
         EnemyDirector.instance.SetInvestigate(pos, Settings.DealerShotNoiseRadius.Value);
     }
 
-    /// <summary>Игрок попал дробовиком по дилеру (вызывается на MasterClient).</summary>
+    /// <summary>Игрок попал по дилеру оружием: дробью, пулей, ближним боем или шокером (вызывается на MasterClient).</summary>
     public void OnWeaponHit(bool live, bool fresh)
     {
         // Only fresh hits are handled, so a repeated report of the same hit is dropped here.
