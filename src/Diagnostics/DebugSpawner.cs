@@ -194,7 +194,7 @@ internal sealed class DebugSpawner : MonoBehaviour
             PutOnTruckFloor(spawned, position);
             Plugin.Log.LogInfo("DebugSpawn: " + valuable.PrefabName + " -> " + (spawned == null ? "НЕ СОЗДАН" : "в фургоне " + spawned.transform.position));
             if (spawned != null && Settings.DiagnosticsEnabled.Value)
-                StartCoroutine(ValuableInspect.Run(spawned, "Valuables/01 Tiny/Valuable Arctic Keycard"));
+                StartCoroutine(ValuableInspect.Run(spawned, CustomValuables.Template));
         }
     }
 

@@ -31,7 +31,7 @@ internal static class CustomValuables
 
     public static readonly List<PrefabRef> Registered = [];
 
-    private const string Template = "Valuables/01 Tiny/Valuable Arctic Keycard";
+    internal const string Template = "Valuables/01 Tiny/Valuable Arctic Keycard";
     private static Transform _holder;
 
     public static void RegisterAll()
